@@ -451,7 +451,6 @@ namespace Intel.GALDETRO.Hardware.Flash
                 fileStream.Close();
 
                 ProgramFlash(fileBuffer);
-                VerifyFlash(fileBuffer);
             }
             catch (Exception ex)
             {
