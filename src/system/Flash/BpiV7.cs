@@ -84,6 +84,7 @@ namespace Intel.GALDETRO.Hardware.Flash
             try
             {
                 flashContent = new byte[ISR_FLASH_SIZE];
+                FlashWriteWord(0, (ushort)0xFF); // read array
 
                 for (uint address = 0; address < ISR_FLASH_SIZE; address += 2)
                 {
@@ -355,12 +356,27 @@ namespace Intel.GALDETRO.Hardware.Flash
 
         public bool VerifyFlash(byte[] buffer)
         {
-            throw new NotImplementedException();
+            try
+            {
+                ReadFlash();
+                return flashContent.Take(buffer.Length).SequenceEqual(buffer);
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
         }
 
         public bool VerifyFlash(BitsData bitsData)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return VerifyFlash(bitsData.Data);
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
         }
 
         public void ReloadFPGA()
