@@ -36,7 +36,6 @@ namespace Intel.GALDETRO.Hardware.Flash
         /**** USER FUNCTIONS ****/
         public void Dispose()
         {
-            throw new System.NotImplementedException();
         }
         public void ProgramFlash(string pathToFile)
         {
