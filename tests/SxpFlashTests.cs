@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Intel.GALDETRO.Common.Paths;
+using Intel.GALDETRO.Hardware.Flash;
+using Xunit;
+
+public class SxpFlashTests
+{
+    private readonly string toolFolder = Path.Combine(Paths.CurrentDirectory, "sxp\\programming");
+    private readonly List<string> messages = new List<string>();
+    private readonly List<string> errors = new List<string>();
+    private readonly SxpFlash sxp = new SxpFlash();
+
+    // lays the stand-in for sxp_flash_burn.exe where SxpFlash looks for it
+    public SxpFlashTests()
+    {
+        Directory.CreateDirectory(toolFolder);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "sxp_flash_burn.exe"), Path.Combine(toolFolder, "sxp_flash_burn.exe"), true);
+        sxp.ESendMessage += messages.Add;
+        sxp.ESendErrorMessage += errors.Add;
+    }
+
+    private static string McsFile(params string[] records)
+    {
+        string path = Path.ChangeExtension(Path.GetTempFileName(), ".mcs");
+        File.WriteAllLines(path, records);
+        return path;
+    }
+
+    [Fact]
+    public void BurnEEpromRunsTheToolOnACopyOfTheFileAndRemovesTheCopy()
+    {
+        string path = McsFile(HexRecord.Of(4, 0, 0x00, 0x01), HexRecord.Of(0, 0x0010, 1, 2, 3, 4), HexRecord.Of(0, 0x0014, 5, 6, 7), HexRecord.Of(1, 0));
+
+        sxp.BurnEEprom(path);
+
+        Assert.Contains("Burning 7 bytes, 0x00010010 to 0x00010016", messages);
+        Assert.Empty(errors);
+        Assert.False(File.Exists(Path.Combine(toolFolder, Path.GetFileName(path))));
+    }
+
+    [Fact]
+    public void BurnEEpromHandsOnTheToolsErrors()
+    {
+        sxp.BurnEEprom(McsFile(HexRecord.Of(0, 0, 1, 2), ":0200020003"));
+
+        Assert.Contains("cannot read record at line 2", Assert.Single(errors));
+    }
+
+    [Fact]
+    public void MissingAndNonMcsFilesAreRefused()
+    {
+        Exception missing = Assert.ThrowsAny<Exception>(() => sxp.BurnEEprom("/no/such/image.mcs"));
+        Exception notMcs = Assert.ThrowsAny<Exception>(() => sxp.BurnEEprom(Path.GetTempFileName()));
+
+        Assert.Contains("Cannot find file", missing.Message);
+        Assert.Contains("'.mcs' extention only", notMcs.Message);
+    }
+}
