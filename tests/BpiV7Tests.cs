@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Intel.GALDETRO.Common.Data;
 using Intel.GALDETRO.Hardware.Flash;
@@ -19,14 +18,7 @@ public class BpiV7Tests
     [Fact]
     public void LoadFlashProgramsTheHexFileIntoBothBlocks()
     {
-        string path = Path.GetTempFileName();
-        File.WriteAllLines(path, new[]
-        {
-            HexRecord.Of(0, 0x0010, 1, 2, 3, 4),
-            HexRecord.Of(4, 0, 0x00, 0x04),
-            HexRecord.Of(0, 0x0020, 5, 6, 7),
-            HexRecord.Of(1, 0)
-        });
+        string path = HexRecord.File(".hex", HexRecord.Of(0, 0x0010, 1, 2, 3, 4), HexRecord.Of(4, 0, 0x00, 0x04), HexRecord.Of(0, 0x0020, 5, 6, 7), HexRecord.Of(1, 0));
         byte[] expected = Enumerable.Repeat((byte)0xFF, FlashSize).ToArray();
         new byte[] { 1, 2, 3, 4 }.CopyTo(expected, 0x10);
         new byte[] { 5, 6, 7 }.CopyTo(expected, 0x40020);

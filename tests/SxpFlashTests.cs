@@ -21,17 +21,10 @@ public class SxpFlashTests
         sxp.ESendErrorMessage += errors.Add;
     }
 
-    private static string McsFile(params string[] records)
-    {
-        string path = Path.ChangeExtension(Path.GetTempFileName(), ".mcs");
-        File.WriteAllLines(path, records);
-        return path;
-    }
-
     [Fact]
     public void BurnEEpromRunsTheToolOnACopyOfTheFileAndRemovesTheCopy()
     {
-        string path = McsFile(HexRecord.Of(4, 0, 0x00, 0x01), HexRecord.Of(0, 0x0010, 1, 2, 3, 4), HexRecord.Of(0, 0x0014, 5, 6, 7), HexRecord.Of(1, 0));
+        string path = HexRecord.File(".mcs", HexRecord.Of(4, 0, 0x00, 0x01), HexRecord.Of(0, 0x0010, 1, 2, 3, 4), HexRecord.Of(0, 0x0014, 5, 6, 7), HexRecord.Of(1, 0));
 
         sxp.BurnEEprom(path);
 
@@ -43,7 +36,7 @@ public class SxpFlashTests
     [Fact]
     public void BurnEEpromHandsOnTheToolsErrors()
     {
-        sxp.BurnEEprom(McsFile(HexRecord.Of(0, 0, 1, 2), ":0200020003"));
+        sxp.BurnEEprom(HexRecord.File(".mcs", HexRecord.Of(0, 0, 1, 2), ":0200020003"));
 
         Assert.Contains("cannot read record at line 2", Assert.Single(errors));
     }
