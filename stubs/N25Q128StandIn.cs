@@ -1,7 +1,6 @@
 // Stand-in, not hardware: an N25Q128 QSPI flash behind the FPGA's QSPI controller, as Flash_N25Q128
 // drives it. Its flash starts holding zeros, as old content; an erase sets a sector to 0xFF.
 using System;
-using Intel.GALDETRO.Hardware.Flash;
 
 namespace Intel.GALDETRO.Hardware.Flash.Stubs
 {

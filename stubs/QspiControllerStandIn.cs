@@ -1,7 +1,6 @@
 // Stand-in, not hardware: the FPGA's QSPI controller, registers and DPRAM, that the N25Q128 and
 // AT90USB1287 stand-ins share. START = FLASH_P_START_GO runs the command in CMD on the device
 // behind it; STATUS then reads bit 31 (done) with the device's answer in its low byte.
-using Intel.GALDETRO.Hardware.Flash;
 
 namespace Intel.GALDETRO.Hardware.Flash.Stubs
 {
