@@ -34,10 +34,23 @@ public class SxpFlashTests
     }
 
     [Fact]
-    public void BurnEEpromHandsOnTheToolsErrors()
+    public void BurnEEpromKeepsAFileThatAlreadyLiesInTheProgrammingFolder()
     {
-        sxp.BurnEEprom(HexRecord.File(".mcs", HexRecord.Of(0, 0, 1, 2), ":0200020003"));
+        string path = Path.Combine(toolFolder, "in_place.mcs");
+        File.WriteAllLines(path, new[] { HexRecord.Of(0, 0, 1, 2), HexRecord.Of(1, 0) });
 
+        sxp.BurnEEprom(path);
+
+        Assert.Contains("Burning 2 bytes, 0x00000000 to 0x00000001", messages);
+        Assert.True(File.Exists(path));
+    }
+
+    [Fact]
+    public void BurnEEpromHandsOnTheToolsErrorsAndFails()
+    {
+        Exception failed = Assert.ThrowsAny<Exception>(() => sxp.BurnEEprom(HexRecord.File(".mcs", HexRecord.Of(0, 0, 1, 2), ":0200020003")));
+
+        Assert.Contains("exited with code 1", failed.Message);
         Assert.Contains("cannot read record at line 2", Assert.Single(errors));
     }
 

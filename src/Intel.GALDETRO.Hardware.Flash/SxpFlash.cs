@@ -32,7 +32,8 @@ namespace Intel.GALDETRO.Hardware.Flash
                 }
 
                 string destPath = Path.Combine(progBinaryFolder, Path.GetFileName(path));
-                if (destPath.ToLower().Trim() != path.ToLower().Trim())
+                bool copied = destPath.ToLower().Trim() != path.ToLower().Trim();
+                if (copied)
                 {
                     File.Copy(path, destPath, true);
                 }
@@ -41,7 +42,10 @@ namespace Intel.GALDETRO.Hardware.Flash
                 ThreadPool.QueueUserWorkItem(RunProgressDummy, autoEvent);
 
                 Execute(progFile, Path.GetFileName(path));
-                File.Delete(destPath);
+                if (copied)
+                {
+                    File.Delete(destPath);
+                }
             }
             catch (Exception exp)
             {
@@ -90,6 +94,10 @@ namespace Intel.GALDETRO.Hardware.Flash
                 P.BeginErrorReadLine();
 
                 P.WaitForExit();
+                if (P.ExitCode != 0)
+                {
+                    throw new Exception(string.Format("{0} exited with code {1}", Path.GetFileName(exePath), P.ExitCode));
+                }
             }
             catch (Exception exp)
             {
