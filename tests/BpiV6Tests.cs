@@ -23,20 +23,21 @@ public class BpiV6Tests
             : new BpiV6(controller, Base, BufBase, Ctrl, Addr, Status, Timeout, BlockSize, NumBlocks);
     }
 
-    private static byte[] Image()
+    private static byte[] Image(int tail = 1000)
     {
-        byte[] image = new byte[2 * 4096 + 1000];
+        byte[] image = new byte[2 * 4096 + tail];
         new Random(6).NextBytes(image);
         return image;
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void ProgramFlashLeavesTheImageInTheFlashAndErasedBytesAfterIt(bool vplus)
+    [InlineData(false, 1000)]
+    [InlineData(true, 1000)]
+    [InlineData(false, 1001)]
+    public void ProgramFlashLeavesTheImageInTheFlashAndErasedBytesAfterIt(bool vplus, int tail)
     {
         BpiControllerStandIn controller = Controller();
-        byte[] image = Image();
+        byte[] image = Image(tail);
 
         Driver(controller, vplus).ProgramFlash(image);
 

@@ -42,4 +42,38 @@ public class BpiV7Tests
         image[0x40001] ^= 0x10;
         Assert.False(driver.VerifyFlash(image));
     }
+
+    [Fact]
+    public void ProgramFlashOfAnImageShorterThanTheFlashLeavesErasedBytesAfterIt()
+    {
+        byte[] image = new byte[1000];
+        new Random(5).NextBytes(image);
+        BpiFlashStandIn flash = new BpiFlashStandIn(Base, FlashSize);
+
+        Driver(flash).ProgramFlash(image);
+
+        Assert.Equal(image, flash.Flash.Take(image.Length));
+        Assert.All(flash.Flash.Skip(image.Length), b => Assert.Equal(0xFF, b));
+    }
+
+    [Fact]
+    public void ProgramFlashFailsWhenTheFlashNeverReportsReady()
+    {
+        Exception failed = Assert.ThrowsAny<Exception>(() => Driver(new NeverReadyFlash()).ProgramFlash(new byte[FlashSize]));
+
+        Assert.Contains("wait_flash_ready FAILED on:UNLOCK 60", failed.Message);
+    }
+
+    // a flash whose status never shows ready
+    private class NeverReadyFlash : BpiFlashStandIn
+    {
+        public NeverReadyFlash() : base(Base, FlashSize)
+        {
+        }
+
+        public override ushort HTreadUshort(ulong address)
+        {
+            return 0;
+        }
+    }
 }

@@ -401,7 +401,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                     {
                         for (uint i = 0; i < buffer.Length; i += 4)
                         {
-                            Buffer.BlockCopy(buffer, (int)i, writeBuffer, 0, writeBuffer.Length);
+                            Buffer.BlockCopy(buffer, (int)i, writeBuffer, 0, Math.Min(writeBuffer.Length, buffer.Length - (int)i));
                             HostInterface.HTwriteBuffer((ulong)(BaseAddress + bpi_prog_buf_base + i), writeBuffer);
                         }
                     }

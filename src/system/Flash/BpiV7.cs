@@ -270,6 +270,7 @@ namespace Intel.GALDETRO.Hardware.Flash
             SendMessage("wait_flash_ready FAILED on:" + str + " (Last status=" + status.ToString("x8") + ")");
 
             ResetBlock(block_base_addr);
+            throw new Exception("wait_flash_ready FAILED on:" + str);
         }
 
         private void EraseBlock(uint block_base_addr)
@@ -333,8 +334,10 @@ namespace Intel.GALDETRO.Hardware.Flash
         {
             try
             {
+                byte[] wrBuffer = Enumerable.Repeat((byte)0xff, ISR_FLASH_SIZE).ToArray(); // the flash's erased bytes after the buffer
+                buffer.CopyTo(wrBuffer, 0);
                 EraseAllBlocks();
-                StoreBuffer(buffer);
+                StoreBuffer(wrBuffer);
             }
             catch (Exception ex)
             {
