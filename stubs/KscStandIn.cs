@@ -16,6 +16,7 @@ namespace Intel.GALDETRO.Hardware.Flash.Stubs
         private byte? answer;
         private int block;
         private int writeAddress;
+        private bool inputFull;
 
         public byte[] Flash
         {
@@ -28,12 +29,15 @@ namespace Intel.GALDETRO.Hardware.Flash.Stubs
             Flash = new byte[flashSize];
         }
 
-        // status: bit 0 set while an answer waits on the data port; input full (bit 1) is never set
+        // status: bit 0 set while an answer waits on the data port, bit 1 (input full) from a write until
+        // the next status read, when the controller takes the byte in; a byte written before that is dropped
         public override byte HTIOreadByte(ulong port)
         {
             if (port == CommandPort)
             {
-                return (byte)(answer.HasValue ? 1 : 0);
+                byte status = (byte)((answer.HasValue ? 1 : 0) | (inputFull ? 2 : 0));
+                inputFull = false;
+                return status;
             }
             byte value = answer.GetValueOrDefault();
             answer = null;
@@ -42,6 +46,11 @@ namespace Intel.GALDETRO.Hardware.Flash.Stubs
 
         public override void HTIOwriteByte(ulong port, byte value)
         {
+            if (inputFull)
+            {
+                return;
+            }
+            inputFull = true;
             if (port == CommandPort)
             {
                 command = value;

@@ -373,7 +373,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                 }
                 for (int i = 0; i < data.Length; i++)
                 {
-                    hif.HTIOwriteByte(dataPort, data[i]);
+                    SendDataByte(data[i]);
                 }
             }
             catch (Exception e)
