@@ -48,10 +48,13 @@ public class SxpFlashTests
     [Fact]
     public void BurnEEpromHandsOnTheToolsErrorsAndFails()
     {
-        Exception failed = Assert.ThrowsAny<Exception>(() => sxp.BurnEEprom(HexRecord.File(".mcs", HexRecord.Of(0, 0, 1, 2), ":0200020003")));
+        string path = HexRecord.File(".mcs", HexRecord.Of(0, 0, 1, 2), ":0200020003");
+
+        Exception failed = Assert.ThrowsAny<Exception>(() => sxp.BurnEEprom(path));
 
         Assert.Contains("exited with code 1", failed.Message);
         Assert.Contains("cannot read record at line 2", Assert.Single(errors));
+        Assert.False(File.Exists(Path.Combine(toolFolder, Path.GetFileName(path))));
     }
 
     [Fact]

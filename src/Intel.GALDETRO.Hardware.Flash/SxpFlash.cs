@@ -41,10 +41,16 @@ namespace Intel.GALDETRO.Hardware.Flash
                 SetProgressBarMax(100);
                 ThreadPool.QueueUserWorkItem(RunProgressDummy, autoEvent);
 
-                Execute(progFile, Path.GetFileName(path));
-                if (copied)
+                try
                 {
-                    File.Delete(destPath);
+                    Execute(progFile, Path.GetFileName(path));
+                }
+                finally
+                {
+                    if (copied)
+                    {
+                        File.Delete(destPath);
+                    }
                 }
             }
             catch (Exception exp)
