@@ -218,7 +218,7 @@ namespace Intel.GALDETRO.Hardware.Flash
         {
             try
             {
-                var arr = buffer.Skip((int)KSCSEGSIZE_OFFSET).Take(4).ToArray();
+                var arr = buffer.Skip(KSCSEGSIZE_OFFSET).Take(4).ToArray();
                 Array.Reverse(arr);
                 var KSCSEGSIZE = BitConverter.ToUInt32(arr, 0);
 
@@ -267,7 +267,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                     block_num++;
                     itr += 128;
                     KSCSEGSIZE -= actualsize;
-                    UpdateProgressBar((int)itr - (int)KSC_SEGMENT);
+                    UpdateProgressBar((int)itr - KSC_SEGMENT);
                 }
 
             }
@@ -321,7 +321,7 @@ namespace Intel.GALDETRO.Hardware.Flash
             try
             {
                 int Retries = KSC_MAX_TIMEOUT_MS;
-                Byte stat = hif.HTIOreadByte(commandPort);
+                Byte stat = hif.HTIOreadByte(statusPort);
 
                 while ((stat & 0x2) != 0)
                 {
@@ -331,7 +331,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                     System.Threading.Thread.Sleep(MINIMUM_SLEEP_INTERVAL_MS);
                     Retries = Retries - MINIMUM_SLEEP_INTERVAL_MS;
 
-                    stat = hif.HTIOreadByte(commandPort);
+                    stat = hif.HTIOreadByte(statusPort);
                 }
                 Thread.Sleep(MINIMUM_SLEEP_INTERVAL_MS);
                 hif.HTIOwriteByte(commandPort, data);
@@ -346,11 +346,11 @@ namespace Intel.GALDETRO.Hardware.Flash
         {
             try
             {
-                Byte register = hif.HTIOreadByte(commandPort);
+                Byte register = hif.HTIOreadByte(statusPort);
 
                 while ((register & 0x2) != 0)
                 {
-                    register = hif.HTIOreadByte(commandPort);
+                    register = hif.HTIOreadByte(statusPort);
                 }
                 hif.HTIOwriteByte(dataPort, data);
             }
@@ -365,11 +365,11 @@ namespace Intel.GALDETRO.Hardware.Flash
 
             try
             {
-                Byte register = hif.HTIOreadByte(commandPort);
+                Byte register = hif.HTIOreadByte(statusPort);
 
                 while ((register & 0x2) != 0)
                 {
-                    register = hif.HTIOreadByte(commandPort);
+                    register = hif.HTIOreadByte(statusPort);
                 }
                 for (int i = 0; i < data.Length; i++)
                 {
@@ -388,7 +388,7 @@ namespace Intel.GALDETRO.Hardware.Flash
             try
             {
                 int Retries = KSC_MAX_TIMEOUT_MS;
-                Byte stat = hif.HTIOreadByte(commandPort); ;
+                Byte stat = hif.HTIOreadByte(statusPort);
 
                 while ((stat & 1) == 0)
                 {
@@ -398,7 +398,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                     System.Threading.Thread.Sleep(MINIMUM_SLEEP_INTERVAL_MS);
                     Retries = Retries - MINIMUM_SLEEP_INTERVAL_MS;
 
-                    stat = hif.HTIOreadByte(commandPort);
+                    stat = hif.HTIOreadByte(statusPort);
                 }
                 Thread.Sleep(MINIMUM_SLEEP_INTERVAL_MS);
                 data = hif.HTIOreadByte(dataPort);
