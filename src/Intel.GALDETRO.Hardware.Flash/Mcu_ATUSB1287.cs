@@ -96,7 +96,7 @@ namespace Intel.GALDETRO.Hardware.Flash
             {
                 sectorSize = 0x00020000;
                 numberOfSectors = 0x200;
-                dramBaseAdress = hif.HTreadUint((UInt64)(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_DPRAM_BASE_ADDR));
+                dramBaseAdress = hif.HTreadUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_DPRAM_BASE_ADDR);
                 ramPageSize = 256;
 
                 hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_PARAMS2, 0xFEFEFE60);
@@ -171,7 +171,7 @@ namespace Intel.GALDETRO.Hardware.Flash
 
 
 
-        private void ProgramPage(Byte[] buffer, uint pageSize)
+        private void ProgramPage(Byte[] buffer, uint pageAddress)
         {
             try
             {
@@ -200,7 +200,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                     ExecuteFlashCommand();
                 }
                 hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_PARAMS0, QspiConstants.FLASH_P_PARAMS0_WRITE);
-                data = (0x4C0000 + (pageSize >> 1)) * 0x100;
+                data = (0x4C0000 + (pageAddress >> 1)) * 0x100;
                 hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_CMD, data);
                 hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_PARAMS1, 0x703);
                 ExecuteFlashCommand();
