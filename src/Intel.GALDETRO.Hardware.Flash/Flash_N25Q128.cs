@@ -53,7 +53,7 @@ namespace Intel.GALDETRO.Hardware.Flash
             }
             UInt32 i;
             UInt32 numberOfPages;
-            UInt32 numberOfSectiors;
+            UInt32 numberOfSectorsToErase;
             Byte[] ramPageBuffer = new Byte[ramPageSize];
             try
             {
@@ -61,11 +61,11 @@ namespace Intel.GALDETRO.Hardware.Flash
                 ClearFlagStatus();
                 // Compute the number of pages
                 numberOfPages = Convert.ToUInt32(Math.Floor((double)buffer.Length / (double)ramPageSize));
-                numberOfSectiors = Convert.ToUInt32(Math.Ceiling((double)buffer.Length / (double)sectorSize));
-                SetProgressBarMax((int)numberOfSectiors);
+                numberOfSectorsToErase = Convert.ToUInt32(Math.Ceiling((double)buffer.Length / (double)sectorSize));
+                SetProgressBarMax((int)numberOfSectorsToErase);
                 UpdateProgressBar(0);
                 // Erase Sectors
-                for (i = 0; i < numberOfSectiors; i++)
+                for (i = 0; i < numberOfSectorsToErase; i++)
                 {
                     try
                     {
@@ -158,7 +158,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                 if (buffer.Length > i * ramPageSize)
                 {
                     ReadPage(ref ramPageBuffer, ramPageSize * i);
-                    Array.Copy(ramPageBuffer, 0, flashBuffer, ramPageSize * i, buffer.Length - (i * ramPageSize)); ;
+                    Array.Copy(ramPageBuffer, 0, flashBuffer, ramPageSize * i, buffer.Length - (i * ramPageSize));
                 }
 
                 Boolean verified = true;
@@ -272,7 +272,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                 Thread.Sleep(10);
             }
         }
-        private void ProgramPage(Byte[] buffer, UInt32 sectorAddress)
+        private void ProgramPage(Byte[] buffer, UInt32 pageAddress)
         {
             // Enable Write
             WriteEnable();
@@ -280,11 +280,11 @@ namespace Intel.GALDETRO.Hardware.Flash
 
             if (buffer.Length > ramPageSize)
             {
-                throw new Exception("Buffer too big, must be at most 256 bytes when trying to write address: " + sectorAddress);
+                throw new Exception("Buffer too big, must be at most 256 bytes when trying to write address: " + pageAddress);
             }
             if (buffer.Length == 0)
             {
-                throw new Exception("Buffer is empty when trying to write address: " + sectorAddress);
+                throw new Exception("Buffer is empty when trying to write address: " + pageAddress);
             }
             try
             {
@@ -293,7 +293,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                     hif.HTwriteUint(baseAddress + dramBaseAdress + (UInt32)i, BitConverter.ToUInt32(buffer, i));
                 }
 
-                hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_CMD, QspiConstants.FLASH_P_CMD_WRITE | sectorAddress);
+                hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_CMD, QspiConstants.FLASH_P_CMD_WRITE | pageAddress);
                 hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_PARAMS0, QspiConstants.FLASH_P_PARAMS0_WRITE | (UInt32)(buffer.Length << QspiConstants.FLASH_P_PARAMS0_WRITE_ADDR_OFFSET));
                 hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_PARAMS1, QspiConstants.FLASH_P_PARAMS1_WRITE);
                 ExecuteFlashCommand();
@@ -314,14 +314,14 @@ namespace Intel.GALDETRO.Hardware.Flash
             }
             catch (Exception exp)
             {
-                throw new Exception("Exception caught when trying to write address: " + sectorAddress + " : " + exp.Message);
+                throw new Exception("Exception caught when trying to write address: " + pageAddress + " : " + exp.Message);
             }
         }
-        private void ReadPage(ref Byte[] buffer, UInt32 sectorAddress)
+        private void ReadPage(ref Byte[] buffer, UInt32 pageAddress)
         {
             try
             {
-                hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_CMD, QspiConstants.FLASH_P_CMD_READ | sectorAddress);
+                hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_CMD, QspiConstants.FLASH_P_CMD_READ | pageAddress);
                 hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_PARAMS0, QspiConstants.FLASH_P_PARAMS0_READ | (UInt32)(buffer.Length << QspiConstants.FLASH_P_PARAMS0_READ_ADDR_OFFSET));
                 hif.HTwriteUint(baseAddress + unitBaseAddress + QspiConstants.OFFSET_FLASH_P_PARAMS1, QspiConstants.FLASH_P_PARAMS1_READ);
                 ExecuteFlashCommand();
@@ -334,7 +334,7 @@ namespace Intel.GALDETRO.Hardware.Flash
             }
             catch (Exception exp)
             {
-                throw new Exception("Exception caught when trying to read address: " + sectorAddress + " : " + exp.Message);
+                throw new Exception("Exception caught when trying to read address: " + pageAddress + " : " + exp.Message);
             }
         }
         private Boolean ReadFlagStatus()
