@@ -133,13 +133,13 @@ namespace Intel.GALDETRO.Hardware.Flash
             try
             {
                 HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, 0);
-                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, (uint)(0x500000) + (uint)(1 << 3) + (uint)(1 << 1) + (uint)(PROG_CONTROL_START_BIT));
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0x500000 + (1 << 3) + (1 << 1) + PROG_CONTROL_START_BIT);
                 WaitForReady(FlashOperations.ERR_CLEAR_FLOW);
-                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, (uint)(0x700000) + (uint)(1 << 3) + (uint)(1 << 1) + (uint)(PROG_CONTROL_START_BIT));
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0x700000 + (1 << 3) + (1 << 1) + PROG_CONTROL_START_BIT);
                 WaitForReady(FlashOperations.ERR_CLEAR_FLOW);
-                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, (uint)(0x700000) + (uint)(1 << 3) + (uint)(1 << 2) + (uint)(PROG_CONTROL_START_BIT));
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0x700000 + (1 << 3) + (1 << 2) + PROG_CONTROL_START_BIT);
                 WaitForReady(FlashOperations.ERR_CLEAR_FLOW);
-                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, (uint)(0xff0000) + (uint)(1 << 3) + (uint)(1 << 1) + (uint)(PROG_CONTROL_START_BIT));
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xff0000 + (1 << 3) + (1 << 1) + PROG_CONTROL_START_BIT);
                 WaitForReady(FlashOperations.ERR_CLEAR_FLOW);
 
                 switch (ErrorsValidation())
@@ -243,7 +243,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                 for (int i = 0; i < numberOfBlocks; i++)
                 {
                     HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, (uint)(bpiBlockSizeValue * i + ALIGN_TO));
-                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, (uint)(0xD00) + ((uint)PROG_CONTROL_COMMANDS.BLOC_UNLOCK << 1) + PROG_CONTROL_START_BIT);
+                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xD00 + ((uint)PROG_CONTROL_COMMANDS.BLOC_UNLOCK << 1) + PROG_CONTROL_START_BIT);
                     WaitForReady(FlashOperations.UNBLOCK);
 
                     bpi_status = HostInterface.HTreadUint(BaseAddress + bpi_prog_status);
@@ -252,7 +252,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                         throw new Exception(string.Format("BlocksUnlock error for block {0} , status {1:x8}", i, bpi_status));
                     }
                 }
-                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, (uint)(0xff0000) + (uint)(1 << 3) + (uint)(1 << 1) + (uint)(PROG_CONTROL_START_BIT));
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xff0000 + (1 << 3) + (1 << 1) + PROG_CONTROL_START_BIT);
                 WaitForReady(FlashOperations.UNBLOCK);
             }
             catch (Exception ex)
@@ -270,7 +270,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                 for (int i = 0; i < numberOfBlocks; i++)
                 {
                     HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, (uint)(bpiBlockSizeValue * i));
-                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, (uint)(0xD00) + ((uint)PROG_CONTROL_COMMANDS.ERASE << 1) + PROG_CONTROL_START_BIT);
+                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xD00 + ((uint)PROG_CONTROL_COMMANDS.ERASE << 1) + PROG_CONTROL_START_BIT);
                     WaitForReady(FlashOperations.ERASE);
 
                     bpi_status = HostInterface.HTreadUint(BaseAddress + bpi_prog_status);
@@ -300,7 +300,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                 HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, 0x0);
                 HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0x3ddf0037);
                 WaitForReady(FlashOperations.READ_CONFIG);
-                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, (uint)(0xff0000) + (uint)(1 << 3) + (uint)(1 << 1) + (uint)(PROG_CONTROL_START_BIT));
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xff0000 + (1 << 3) + (1 << 1) + PROG_CONTROL_START_BIT);
                 WaitForReady(FlashOperations.READ_CONFIG);
             }
             catch (Exception ex)
@@ -315,10 +315,10 @@ namespace Intel.GALDETRO.Hardware.Flash
 
             try
             {
-                HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, (uint)(0xa));
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, 0xa);
                 HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xbb9f0037);
                 WaitForReady(FlashOperations.READ_CONFIG);
-                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, (uint)(0xff0000) + (uint)(1 << 3) + (uint)(1 << 1) + (uint)(PROG_CONTROL_START_BIT));
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xff0000 + (1 << 3) + (1 << 1) + PROG_CONTROL_START_BIT);
                 WaitForReady(FlashOperations.READ_CONFIG);
 
                 bpi_status = HostInterface.HTreadUint(BaseAddress + bpi_prog_status);
@@ -338,8 +338,6 @@ namespace Intel.GALDETRO.Hardware.Flash
             uint bpi_prog_ctrl_value = 0;
             byte[] array;
             byte[] retVal;
-            byte[] zero = { 0, 0, 0, 0 };
-            array = zero;
             uint i;
 
             try
@@ -362,7 +360,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                 {
                     for (i = 0; i < sizeInBytes; i += 4)
                     {
-                        array = HostInterface.HTreadBuffer((ulong)(BaseAddress + bpi_prog_buf_base + i), 4);
+                        array = HostInterface.HTreadBuffer(BaseAddress + bpi_prog_buf_base + i, 4);
                         Buffer.BlockCopy(array, 0, readBuffer, (int)i, array.Length);
                     }
                 }
@@ -402,7 +400,7 @@ namespace Intel.GALDETRO.Hardware.Flash
                         for (uint i = 0; i < buffer.Length; i += 4)
                         {
                             Buffer.BlockCopy(buffer, (int)i, writeBuffer, 0, Math.Min(writeBuffer.Length, buffer.Length - (int)i));
-                            HostInterface.HTwriteBuffer((ulong)(BaseAddress + bpi_prog_buf_base + i), writeBuffer);
+                            HostInterface.HTwriteBuffer(BaseAddress + bpi_prog_buf_base + i, writeBuffer);
                         }
                     }
 
