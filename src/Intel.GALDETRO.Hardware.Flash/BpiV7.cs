@@ -84,7 +84,7 @@ namespace Intel.GALDETRO.Hardware.Flash
             try
             {
                 flashContent = new byte[ISR_FLASH_SIZE];
-                FlashWriteWord(0, (ushort)0xFF); // read array
+                FlashWriteWord(0, 0xFF); // read array
 
                 for (uint address = 0; address < ISR_FLASH_SIZE; address += 2)
                 {
@@ -130,10 +130,10 @@ namespace Intel.GALDETRO.Hardware.Flash
             while (address < ISR_BLOCK_SIZE)
             {
                 //write command unlock setup
-                FlashWriteWord(block_base_addr, (ushort)0xe9);
+                FlashWriteWord(block_base_addr, 0xe9);
 
                 //write command 
-                FlashWriteWord(block_base_addr, (ushort)0x1ff);
+                FlashWriteWord(block_base_addr, 0x1ff);
 
                 for (i = 0; i < BPI_WRITE_SIZE * 2; i += 2)
                 {
@@ -238,15 +238,15 @@ namespace Intel.GALDETRO.Hardware.Flash
         {
             try
             {
-                FlashWriteWord(block_base_addr, (ushort)0x70);
-                FlashWriteWord(block_base_addr, (ushort)0x70);
-                FlashWriteWord(block_base_addr, (ushort)0x70);
-                FlashWriteWord(block_base_addr, (ushort)0x50);
-                FlashWriteWord(block_base_addr, (ushort)0x50);
-                FlashWriteWord(block_base_addr, (ushort)0x50);
-                FlashWriteWord(block_base_addr, (ushort)0x50);
-                FlashWriteWord(block_base_addr, (ushort)0x50);
-                FlashWriteWord(block_base_addr, (ushort)0x50);
+                FlashWriteWord(block_base_addr, 0x70);
+                FlashWriteWord(block_base_addr, 0x70);
+                FlashWriteWord(block_base_addr, 0x70);
+                FlashWriteWord(block_base_addr, 0x50);
+                FlashWriteWord(block_base_addr, 0x50);
+                FlashWriteWord(block_base_addr, 0x50);
+                FlashWriteWord(block_base_addr, 0x50);
+                FlashWriteWord(block_base_addr, 0x50);
+                FlashWriteWord(block_base_addr, 0x50);
             }
             catch (Exception ex)
             {
@@ -278,14 +278,14 @@ namespace Intel.GALDETRO.Hardware.Flash
             //setup that the erase is about to happen
             try
             {
-                FlashWriteWord(block_base_addr, (ushort)0x60);
+                FlashWriteWord(block_base_addr, 0x60);
                 WaitFlashReady(block_base_addr, "UNLOCK 60");
-                FlashWriteWord(block_base_addr, (ushort)0xD0);
+                FlashWriteWord(block_base_addr, 0xD0);
                 WaitFlashReady(block_base_addr, "UNLOCK D0");
                 //send erase
-                FlashWriteWord(block_base_addr, (ushort)0x20);
+                FlashWriteWord(block_base_addr, 0x20);
                 WaitFlashReady(block_base_addr, "ERAZE 20");
-                FlashWriteWord(block_base_addr, (ushort)0xD0);
+                FlashWriteWord(block_base_addr, 0xD0);
                 WaitFlashReady(block_base_addr, "ERAZE D0");
             }
             catch (Exception ex)
