@@ -124,15 +124,13 @@ namespace Intel.GALDETRO.Hardware.Flash
         }
         private void StopTdauDiodeReadout()
         {
-            byte[] dataRet = null;
-            dataRet = intecInterface.ReadDeviceByAddress((1u << (deviceIndex + 16)) | 0x00000238, 4);
+            byte[] dataRet = intecInterface.ReadDeviceByAddress((1u << (deviceIndex + 16)) | 0x00000238, 4);
             dataRet[0] |= 0x01;
             intecInterface.WriteDeviceByAddress((1u << (deviceIndex + 16)) | 0x00000238, dataRet);
         }
         private void CheckTdauIsConnected()
         {
-            byte[] dataRet = null;
-            dataRet = intecInterface.ReadDeviceByAddress((1u << (deviceIndex + 16)) | 0x00000201, 4);
+            byte[] dataRet = intecInterface.ReadDeviceByAddress((1u << (deviceIndex + 16)) | 0x00000201, 4);
             if ((dataRet[0] & 0x10) != 0x10)
             {
                 throw new Exception("TDAU device is not detected after programing process");
@@ -140,8 +138,7 @@ namespace Intel.GALDETRO.Hardware.Flash
         }
         private void StartTdauDiodeReadout()
         {
-            byte[] dataRet = null;
-            dataRet = intecInterface.ReadDeviceByAddress((1u << (deviceIndex + 16)) | 0x00000238, 4);
+            byte[] dataRet = intecInterface.ReadDeviceByAddress((1u << (deviceIndex + 16)) | 0x00000238, 4);
             dataRet[0] = (byte)(dataRet[0] & (~0x1));
             intecInterface.WriteDeviceByAddress((1u << (deviceIndex + 16)) | 0x00000238, dataRet);
         }
